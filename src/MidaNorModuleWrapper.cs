@@ -135,8 +135,8 @@ namespace De.MidaNor
           // A non-null address in Item2 means the module needs sign-in first. The user is asked,
           // and this consumer thread waits for FinishAuthentication to set the event. Because it
           // blocks the queue, no other request runs until sign-in finishes or the timer runs out.
-          _authenticationNeededAction(clientId, request, result.Item2);
           _resetEvent.Reset();
+          _authenticationNeededAction(clientId, request, result.Item2);
           // The timer is in milliseconds: -1 waits without limit and 0 returns at once. If the
           // event is still unset afterwards, the request reports AuthenticationCancelled without
           // calling the module again.
@@ -173,7 +173,7 @@ namespace De.MidaNor
           resultValue = new Tuple<MidaNorObject, MidaNorException>(result.Item1, result.Item3);
         }
 
-        SaveAuthenticatedStatus(resultValue != null);
+        SaveAuthenticatedStatus(resultValue.Item2 == null);
         return resultValue;
       });
 
@@ -205,8 +205,8 @@ namespace De.MidaNor
 
         if (result.Item2 != null)
         {
-          _authenticationNeededAction(clientId, request, result.Item2);
           _resetEvent.Reset();
+          _authenticationNeededAction(clientId, request, result.Item2);
           _resetEvent.Wait(_mailboxAuthenticationTimer);
           if (_resetEvent.IsSet)
           {
@@ -238,7 +238,7 @@ namespace De.MidaNor
           resultValue = new Tuple<IEnumerable<MidaNorObject>, MidaNorException>(result.Item1, result.Item3);
         }
 
-        SaveAuthenticatedStatus(resultValue != null);
+        SaveAuthenticatedStatus(resultValue.Item2 == null);
         return resultValue;
       });
 
@@ -348,8 +348,8 @@ namespace De.MidaNor
         // is still needed after the retry, the result is false.
         if (result.Item2 != null)
         {
-          _authenticationNeededAction(clientId, request, result.Item2);
           _resetEvent.Reset();
+          _authenticationNeededAction(clientId, request, result.Item2);
           _resetEvent.Wait(_mailboxAuthenticationTimer);
           if (_resetEvent.IsSet)
           {
@@ -541,8 +541,8 @@ namespace De.MidaNor
         // further along than in the other calls.
         if (result.Item3 != null)
         {
-          _authenticationNeededAction(clientId, request, result.Item3);
           _resetEvent.Reset();
+          _authenticationNeededAction(clientId, request, result.Item3);
           _resetEvent.Wait(_mailboxAuthenticationTimer);
           if (_resetEvent.IsSet)
           {
@@ -578,7 +578,7 @@ namespace De.MidaNor
           resultValue = new Tuple<bool, string, MidaNorException, string, string, int>(result.Item1, result.Item2, result.Item4, result.Item5, result.Item6, result.Item7);
         }
 
-        SaveAuthenticatedStatus(result.Item4 == null);
+        SaveAuthenticatedStatus(resultValue.Item3 == null);
         return resultValue;
       });
 
@@ -658,7 +658,14 @@ namespace De.MidaNor
         foreach (Task task in _requestQueue.GetConsumingEnumerable(_consumerCancellationToken.Token))
         {
           task.Start();
-          task.Wait();
+          try
+          {
+            task.Wait();
+          }
+          catch (AggregateException)
+          {
+            // The fault stays on the request's own task; the next request still runs.
+          }
         }
       },
         TaskCreationOptions.LongRunning);

@@ -66,6 +66,8 @@ namespace De.MidaNor.Tests
 
             Assert.Null(cancelled.Item1);
             Assert.Equal(MidaNorExceptionType.AuthenticationCancelled, cancelled.Item2.ExceptionType);
+            Assert.Equal(MidaNorExceptionType.AuthenticationCancelled, Finished(wrapper.TestPath(clientId, request)).Item3.ExceptionType);
+            Assert.Empty(updates);
 
             wrapper.Dispose();
             updates.Clear();
@@ -78,6 +80,7 @@ namespace De.MidaNor.Tests
             Assert.Equal(string.Empty, updates[0].Item1.Password);
             Assert.Null(refused.Item1);
             Assert.Same(module.SignInException, refused.Item2);
+            Assert.Single(updates);
         }
 
         [Fact]
@@ -88,6 +91,12 @@ namespace De.MidaNor.Tests
             Assert.True(Finished(wrapper.TestConnection(clientId, request)).Item1);
             Assert.Equal(Tuple.Create(true, "/inbox", (MidaNorException)null, "Inbox", "folder", 3), Finished(wrapper.TestPath(clientId, request)));
             await Assert.ThrowsAsync<ArgumentNullException>(() => wrapper.TestConnection(clientId, null));
+
+            wrapper.Dispose();
+            module.SignInAddress = new Uri("https://login.example.org/authorize");
+            // A sign-in that finishes before the callback returns must still wake the request.
+            wrapper = new MidaNorModuleWrapper(module, (id, signInRequest, address) => wrapper.FinishAuthentication(signInRequest.RequestId, FakeMailboxModule.GoodCode, false), (info, ignoreId) => { }, 1000);
+            Assert.True(Finished(wrapper.TestConnection(clientId, request)).Item1);
         }
 
         [Fact]
@@ -188,6 +197,8 @@ namespace De.MidaNor.Tests
             Assert.Equal(MidaNorExceptionType.InputError, path.Item3.ExceptionType);
             Assert.Null(Finished(helper));
             Assert.Throws<AggregateException>(() => deleted.Wait(5000));
+            module.Failure = null;
+            Assert.True(Finished(wrapper.ZipMailbox("inbox.zip")));
         }
 
         private void CreateWrapper(int mailboxAuthenticationTimer)
